@@ -9,8 +9,8 @@ work=$(mktemp -d)
 pids=()
 stop() {
 	for pid in "${pids[@]}"; do kill "$pid" 2> /dev/null || true; done
-	wait 2> /dev/null || true
-	rm -rf "$work"
+	for pid in "${pids[@]}"; do while kill -0 "$pid" 2> /dev/null; do sleep 0.1; done; done
+	rm -rf "$work" || true
 }
 trap stop EXIT
 

@@ -134,6 +134,17 @@ public class FormTests : IDisposable
     }
 
     [Fact]
+    public void SearchWithoutMatchesSaysSo()
+    {
+        string data = Environment.GetEnvironmentVariable("ADIMPORT_SQL_DATA");
+        File.Copy(Path.Combine(data, "sam.db"), Path.Combine(data, "samnomatch.db"), true);
+        Query("samnomatch", "delete Users where UserID <> 'Legacy Group'");
+        Click("btnSearch", "localhost", "samnomatch");
+        AssertMessage("Search complete!", Color.Blue);
+        Assert.Equal(0, Grid.Rows.Count);
+    }
+
+    [Fact]
     public void CheckingARowUnchecksItsNamesakes()
     {
         Click("btnSearch");

@@ -178,7 +178,7 @@ class Session
         if (database.Length == 0 || !File.Exists(file))
         {
             this.Error(4060, 11, "Cannot open database \"" + database + "\" requested by the login. The login failed.");
-            this.Done(0xFD, 0, 0);
+            this.Done(0xFD, DONE_ERROR, 0);
             return;
         }
         this.m_Db = new SqliteConnection("Data Source=" + file);
@@ -199,8 +199,7 @@ class Session
     {
         BinaryReader reader = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
         reader.ReadBytes((int)reader.ReadUInt32() - 4);
-        ushort nameLength = reader.ReadUInt16();
-        string procedure = nameLength == 0xFFFF ? (reader.ReadUInt16() == 10 ? "sp_executesql" : "") : Ucs2(reader, nameLength);
+        string procedure = Ucs2(reader, reader.ReadUInt16());
         reader.ReadUInt16();
         Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         try
