@@ -67,7 +67,7 @@ class Session
     private string m_Batch;
     private MatchCollection m_Tokens;
     private int m_Position;
-    private List<SqliteParameter> m_Parameters;
+    private Dictionary<string, object> m_Parameters;
     private int m_Error;
 
     public Session(TcpClient client)
@@ -225,9 +225,7 @@ class Session
                 }
                 else
                 {
-                    this.m_Parameters = new List<SqliteParameter>();
-                    foreach (KeyValuePair<string, object> parameter in parameters)
-                        this.m_Parameters.Add(new SqliteParameter(parameter.Key, parameter.Value));
+                    this.m_Parameters = parameters;
                     this.Execute(body);
                 }
             }
@@ -284,11 +282,11 @@ class Session
     {
         object declared;
         parameters.TryGetValue("@params", out declared);
-        this.m_Parameters = new List<SqliteParameter>();
+        this.m_Parameters = new Dictionary<string, object>();
         foreach (Match name in Regex.Matches(declared as string ?? "", @"@\w+"))
         {
             if (parameters.ContainsKey(name.Value))
-                this.m_Parameters.Add(new SqliteParameter(name.Value, parameters[name.Value]));
+                this.m_Parameters[name.Value] = parameters[name.Value];
         }
         this.m_Batch = parameters["@stmt"] as string ?? "";
         this.m_Tokens = Tokens.Matches(this.m_Batch);
@@ -412,12 +410,9 @@ class Session
     private bool Condition(string condition)
     {
         condition = Regex.Replace(condition, "@@error", this.m_Error.ToString(), RegexOptions.IgnoreCase);
-        SqliteCommand command = new SqliteCommand("SELECT CASE WHEN " + condition + " THEN 1 ELSE 0 END", this.m_Db);
-        foreach (SqliteParameter parameter in this.m_Parameters)
-            command.Parameters.Add(new SqliteParameter(parameter.ParameterName, parameter.Value));
         try
         {
-            return Convert.ToInt64(command.ExecuteScalar()) == 1;
+            return Convert.ToInt64(this.Command("SELECT CASE WHEN " + condition + " THEN 1 ELSE 0 END").ExecuteScalar()) == 1;
         }
         catch (SqliteException x)
         {
@@ -426,15 +421,20 @@ class Session
         }
     }
 
+    private SqliteCommand Command(string sql)
+    {
+        SqliteCommand command = new SqliteCommand(sql, this.m_Db);
+        foreach (KeyValuePair<string, object> parameter in this.m_Parameters)
+            command.Parameters.AddWithValue(parameter.Key, parameter.Value);
+        return command;
+    }
+
     // Runs one statement: its rows go back as a result set, else the count of rows it changed.
     private int Execute(string sql)
     {
-        SqliteCommand command = new SqliteCommand(sql, this.m_Db);
-        foreach (SqliteParameter parameter in this.m_Parameters)
-            command.Parameters.Add(new SqliteParameter(parameter.ParameterName, parameter.Value));
         try
         {
-            using (SqliteDataReader reader = command.ExecuteReader())
+            using (SqliteDataReader reader = this.Command(sql).ExecuteReader())
             {
                 if (reader.FieldCount == 0)
                 {
