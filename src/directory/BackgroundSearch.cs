@@ -38,7 +38,7 @@ namespace ixvevo.sam.directory
         private string m_FilterString;
         /// <summary>
         /// Set to 500 only on the LDAP path; the global catalog path keeps the value already here,
-        /// 0 on a new instance, and 0 means no size limit and no paging.
+        /// 0 on a new instance, and 0 means no paging.
         /// </summary>
         private int m_PageSize;
         private string m_RootPath;
@@ -260,8 +260,8 @@ namespace ixvevo.sam.directory
             {
                 search.PropertiesToLoad.AddRange(this.PropertiesToLoad);
             }
-            // Using the same number for SizeLimit and PageSize caps the LDAP path at 500 results.
-            search.SizeLimit = this.m_PageSize;
+            // No size limit: the LDAP path pages through every result, 500 at a time.
+            search.SizeLimit = 0;
             search.PageSize = this.m_PageSize;
             search.ServerTimeLimit = new TimeSpan(0, 0, 10);
             search.Filter = this.FilterString;
@@ -438,9 +438,9 @@ namespace ixvevo.sam.directory
                     }
                 }
 
-                // count is tested before it is incremented: with PageSize 500 the event would fire
-                // on the 501st result, which SizeLimit 500 never delivers; with PageSize 0 it
-                // fires on the 1001st result and after each further 1000.
+                // count is tested before it is incremented: with PageSize 500 the event fires on
+                // the 501st result and after each further 500; with PageSize 0 it fires on the
+                // 1001st result and after each further 1000.
                 if ((count == 0x3e8) && (search.PageSize == 0x0))
                 {
                     sendResult = true;
