@@ -131,6 +131,13 @@ public class FormTests : IDisposable
         Assert.StartsWith("Cannot open database \"nosuch\" requested by the login. The login failed.", Find("lblError").Text);
         Assert.Equal(Color.Red, Find("lblError").ForeColor);
         Assert.Equal(0, Grid.Rows.Count);
+
+        // A lock held past every retry of the query.
+        using (Lock("sam", "exclusive"))
+            Click("btnSearch");
+        Assert.StartsWith("Lock request time out period exceeded.", Find("lblError").Text);
+        Assert.Equal(Color.Red, Find("lblError").ForeColor);
+        Assert.Equal(0, Grid.Rows.Count);
     }
 
     [Fact]
@@ -168,6 +175,11 @@ public class FormTests : IDisposable
             Click("btnReImport", "localhost", "samupdate");
             AssertMessage("Successfully updated!", Color.Blue);
         }
+        // Another writer holds the database past every retry of the update.
+        using (Lock("samupdate", "immediate"))
+            Click("btnReImport", "localhost", "samupdate");
+        Assert.StartsWith("Lock request time out period exceeded.", Find("lblError").Text);
+        Assert.Equal(Color.Red, Find("lblError").ForeColor);
         Assert.Equal(new[] {
             "CN=Marketing,OU=Finance,DC=corp,DC=test|Marketing|1|5|2",
             "CN=Sales,CN=Users,DC=corp,DC=test|Sales|1|3|1",
@@ -177,6 +189,17 @@ public class FormTests : IDisposable
             Query("samupdate", "select UserID from Users where Type > 0 and UserID not like '%DC=%' order by UserID"));
         Assert.Equal(new[] { "CN=Marketing,OU=Finance,DC=corp,DC=test|2", "CN=Marketing,OU=Finance,DC=corp,DC=test|3", "CN=Sales,CN=Users,DC=corp,DC=test|1" },
             Query("samupdate", "select UserID, RoleID from UserToRoles order by UserID, RoleID"));
+    }
+
+    // Another session's transaction on the SQL stand-in's SQLite file: "exclusive" keeps readers
+    // out too, "immediate" only writers.
+    private static IDisposable Lock(string database, string mode)
+    {
+        Mono.Data.Sqlite.SqliteConnection connection = new Mono.Data.Sqlite.SqliteConnection(
+            "Data Source=" + Path.Combine(Environment.GetEnvironmentVariable("ADIMPORT_SQL_DATA"), database + ".db"));
+        connection.Open();
+        new Mono.Data.Sqlite.SqliteCommand("begin " + mode, connection).ExecuteNonQuery();
+        return connection;
     }
 
     private static string[] Query(string database, string sql)

@@ -425,8 +425,7 @@ namespace ixvevo.sam.adimport
 					int retryCount = QueryRetryCount;
 					// retry is cleared before each attempt and set again only for a deadlock or
 					// timeout while retries remain, so Fill is called at most eleven times. Once
-					// the ten retries are spent, the error is dropped and the loop ends without
-					// throwing.
+					// the ten retries are spent, the error is thrown and shown in lblError.
 					while (retry)
 					{
 						try
@@ -443,6 +442,10 @@ namespace ixvevo.sam.adimport
 								{
 									--retryCount;
 									retry = true;
+								}
+								else
+								{
+									throw;
 								}
 							}
 							else
@@ -522,6 +525,10 @@ namespace ixvevo.sam.adimport
 								{
 									--retryCount;
 									retry = true;
+								}
+								else
+								{
+									throw;
 								}
 							}
 							else

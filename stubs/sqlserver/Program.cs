@@ -181,7 +181,8 @@ class Session
             this.Done(0xFD, DONE_ERROR, 0);
             return;
         }
-        this.m_Db = new SqliteConnection("Data Source=" + file);
+        // A statement waits a second for a lock, as after SET LOCK_TIMEOUT 1000.
+        this.m_Db = new SqliteConnection("Data Source=" + file + ";Default Timeout=1");
         this.m_Db.Open();
         this.Token(0xE3, body => { body.Write((byte)1); BVarChar(body, database); BVarChar(body, ""); });
         // Latin1_General_CI_AS, the collation that SqlClient sends its varchar parameters in.
@@ -233,6 +234,10 @@ class Session
         catch (NotSupportedException x)
         {
             this.Error(50000, 16, x.Message);
+        }
+        catch (SqliteException x)
+        {
+            this.Failed(x);
         }
         this.Done(0xFE, this.m_Failed ? DONE_ERROR : (ushort)0, 0);
     }
@@ -416,7 +421,7 @@ class Session
         }
         catch (SqliteException x)
         {
-            this.Error(50000, 16, x.Message);
+            this.Failed(x);
             return false;
         }
     }
@@ -455,7 +460,7 @@ class Session
         }
         catch (SqliteException x)
         {
-            return this.Error(50000, 16, x.Message);
+            return this.Failed(x);
         }
     }
 
@@ -497,6 +502,14 @@ class Session
             }
         }
         this.Done(0xFF, DONE_MORE | DONE_COUNT, rows.Count);
+    }
+
+    // A lock that another connection still holds after the wait is SQL Server's lock time-out.
+    private int Failed(SqliteException x)
+    {
+        if (x.SqliteErrorCode == 5)
+            return this.Error(1222, 16, "Lock request time out period exceeded.");
+        return this.Error(50000, 16, x.Message);
     }
 
     private int Error(int number, byte severity, string message)
