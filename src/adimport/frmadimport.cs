@@ -803,6 +803,7 @@ namespace ixvevo.sam.adimport
 			Microsoft.Win32.RegistryKey configRegistryKey =
 				localMachine.OpenSubKey("SOFTWARE\\MellaDor\\SAM\\identity\\ASPNET_SETREG");
 			Object credential = configRegistryKey.GetValue(valName);
+			configRegistryKey.Close();
 
 			// null if the value is missing or not binary
 			byte[] encryptedBytes = credential as byte[];
