@@ -127,7 +127,7 @@ public class FormTests : IDisposable
     public void SearchShowsTheSqlError()
     {
         Click("btnSearch", "localhost", "nosuch");
-        // SqlClient tries such a login twice, and its message holds both errors.
+        // SqlClient tries such a login twice, 10 s apart; Mono's message repeats the error's text.
         Assert.StartsWith("Cannot open database \"nosuch\" requested by the login. The login failed.", Find("lblError").Text);
         Assert.Equal(Color.Red, Find("lblError").ForeColor);
         Assert.Equal(0, Grid.Rows.Count);
@@ -143,8 +143,7 @@ public class FormTests : IDisposable
     [Fact]
     public void SearchWithoutMatchesSaysSo()
     {
-        string data = Environment.GetEnvironmentVariable("ADIMPORT_SQL_DATA");
-        File.Copy(Path.Combine(data, "sam.db"), Path.Combine(data, "samnomatch.db"), true);
+        File.Copy(DataFile("sam"), DataFile("samnomatch"), true);
         Query("samnomatch", "delete Users where UserID <> 'Legacy Group'");
         Click("btnSearch", "localhost", "samnomatch");
         AssertMessage("Search complete!", Color.Blue);
@@ -165,8 +164,7 @@ public class FormTests : IDisposable
     [Fact]
     public void UpdateRewritesTheCheckedRows()
     {
-        string data = Environment.GetEnvironmentVariable("ADIMPORT_SQL_DATA");
-        File.Copy(Path.Combine(data, "sam.db"), Path.Combine(data, "samupdate.db"), true);
+        File.Copy(DataFile("sam"), DataFile("samupdate"), true);
         Click("btnSearch", "localhost", "samupdate");
         Check(Grid.Rows.Cast<DataGridViewRow>().First(row => (string)row.Cells["UPNName"].Value == "CN=Marketing,OU=Europe,DC=corp,DC=test"));
         // Once to move the rows under their directory names, and once more to update them there.
@@ -191,12 +189,17 @@ public class FormTests : IDisposable
             Query("samupdate", "select UserID, RoleID from UserToRoles order by UserID, RoleID"));
     }
 
+    // The SQL stand-in's SQLite file of a database.
+    private static string DataFile(string database)
+    {
+        return Path.Combine(Environment.GetEnvironmentVariable("ADIMPORT_SQL_DATA"), database + ".db");
+    }
+
     // Another session's transaction on the SQL stand-in's SQLite file: "exclusive" keeps readers
     // out too, "immediate" only writers.
     private static IDisposable Lock(string database, string mode)
     {
-        Mono.Data.Sqlite.SqliteConnection connection = new Mono.Data.Sqlite.SqliteConnection(
-            "Data Source=" + Path.Combine(Environment.GetEnvironmentVariable("ADIMPORT_SQL_DATA"), database + ".db"));
+        Mono.Data.Sqlite.SqliteConnection connection = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + DataFile(database));
         connection.Open();
         new Mono.Data.Sqlite.SqliteCommand("begin " + mode, connection).ExecuteNonQuery();
         return connection;
