@@ -178,7 +178,7 @@ namespace ixvevo.sam.directory
             int lowPart = (int)type.InvokeMember("LowPart", System.Reflection.BindingFlags.GetProperty, null, largeInteger, null);
             // The low part goes through uint so its sign bit is not spread over the high half;
             // HighPart 1 and LowPart -1 give 0x1FFFFFFFF, not -1.
-            return ((long)highPart << 0x20) | ((long)(uint)lowPart);
+            return ((long)highPart << 32) | ((long)(uint)lowPart);
         }
 
         /// <summary>
@@ -190,20 +190,19 @@ namespace ixvevo.sam.directory
         {
             string normalizedString = "";
             {
-                for (int i = 0x00; i < InString.Length; i++)
+                for (int i = 0; i < InString.Length; i++)
                 {
-                    string strTemp = InString.Substring(i, 0x01);
+                    string strTemp = InString.Substring(i, 1);
                     strTemp = strTemp.Normalize(NormalizationForm.FormKD);
-                    if (strTemp.Length == 0x01)
+                    if (strTemp.Length == 1)
                     {
                         normalizedString += strTemp;
                     }
                     else
                     {
                         char tmpChar;
-                        int cnt;
-                        cnt = 0x00;
-                        for (int x = 0x00; x < strTemp.Length; x++)
+                        int cnt = 0;
+                        for (int x = 0; x < strTemp.Length; x++)
                         {
                             tmpChar = strTemp[x];
                             if (tmpChar < 128)
@@ -214,8 +213,8 @@ namespace ixvevo.sam.directory
                         }
                         // A unit whose decomposition has no ASCII part is kept unchanged, e.g. a
                         // precomposed Hangul syllable, which splits into non-ASCII jamo only.
-                        if (cnt == 0x00)
-                            normalizedString += InString.Substring(i, 0x01);
+                        if (cnt == 0)
+                            normalizedString += InString.Substring(i, 1);
                     }
                 }
             }
@@ -256,7 +255,7 @@ namespace ixvevo.sam.directory
             entry.Close();
             // A null or empty array throws here; an array of exactly one element is never added,
             // so the searcher then returns all attributes.
-            if ((this.PropertiesToLoad.Length != 1) && (this.PropertiesToLoad[0x00] != ""))
+            if ((this.PropertiesToLoad.Length != 1) && (this.PropertiesToLoad[0] != ""))
             {
                 search.PropertiesToLoad.AddRange(this.PropertiesToLoad);
             }
@@ -441,11 +440,11 @@ namespace ixvevo.sam.directory
                 // count is tested before it is incremented: with PageSize 500 the event fires on
                 // the 501st result and after each further 500; with PageSize 0 it fires on the
                 // 1001st result and after each further 1000.
-                if ((count == 0x3e8) && (search.PageSize == 0x0))
+                if ((count == 1000) && (search.PageSize == 0))
                 {
                     sendResult = true;
                 }
-                else if ((count == search.PageSize) && (search.PageSize != 0x0))
+                else if ((count == search.PageSize) && (search.PageSize != 0))
                 {
                     sendResult = true;
                 }
