@@ -342,11 +342,11 @@ namespace ixvevo.sam.directory
                         string shortExpireDate = expireDate.ToShortDateString();
                         // CompareTo yields 1 when the current time is later than the expiry time,
                         // and only then is the entry dropped.
-                        int daysLeft = DateTime.Now.CompareTo(DateTime.FromFileTime(expireTime));
+                        int comparedToExpiry = DateTime.Now.CompareTo(DateTime.FromFileTime(expireTime));
                         // 12/31/1600 is equivalent to 1/1/1601
                         if (shortExpireDate != "12/31/1600")
                         {
-                            if (daysLeft == 1)
+                            if (comparedToExpiry == 1)
                             {
                                 testOK = false;
                             }
@@ -386,7 +386,7 @@ namespace ixvevo.sam.directory
 
                             if (samAccountName.Length > 0)
                             {
-                                string allNamePartsArray = "";
+                                string fallbackDisplayName = "";
                                 DataRowView dvr = dv.AddNew();
                                 dvr["Selected"] = false;
                                 // uid wins over userPrincipalName when both exist; an entry with
@@ -408,7 +408,7 @@ namespace ixvevo.sam.directory
                                 if (result.Properties.Contains("sn"))
                                 {
                                     dvr["LastName"] = result.Properties["sn"][0];
-                                    allNamePartsArray = result.Properties["sn"][0].ToString();
+                                    fallbackDisplayName = result.Properties["sn"][0].ToString();
                                 }
                                 dvr["FirstName"] = "";
                                 if (result.Properties.Contains("givenname"))
@@ -416,13 +416,13 @@ namespace ixvevo.sam.directory
                                     dvr["FirstName"] = result.Properties["givenname"][0];
                                     // Builds the fallback display name "sn, givenname", e.g.
                                     // "Surname, Given", or whichever single part exists.
-                                    if (allNamePartsArray.Length != 0)
+                                    if (fallbackDisplayName.Length != 0)
                                     {
-                                        allNamePartsArray = allNamePartsArray + ", " + result.Properties["givenname"][0];
+                                        fallbackDisplayName = fallbackDisplayName + ", " + result.Properties["givenname"][0];
                                     }
                                     else
                                     {
-                                        allNamePartsArray = result.Properties["givenname"][0].ToString();
+                                        fallbackDisplayName = result.Properties["givenname"][0].ToString();
                                     }
                                 }
                                 // Every colon becomes a backslash, including any inside an
@@ -430,7 +430,7 @@ namespace ixvevo.sam.directory
                                 dvr["DomainUserName"] = samAccountName.Replace(":", @"\");
                                 // A displayname attribute, when present, overrides the built
                                 // fallback.
-                                dvr["DisplayName"] = (result.Properties.Contains("displayname")) ? result.Properties["displayname"][0] : allNamePartsArray;
+                                dvr["DisplayName"] = (result.Properties.Contains("displayname")) ? result.Properties["displayname"][0] : fallbackDisplayName;
                                 dvr.EndEdit();
                             }
                         }
