@@ -12,7 +12,6 @@ using System;
 using System.Data;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace ixvevo.sam.directory
@@ -149,13 +148,7 @@ namespace ixvevo.sam.directory
             }
         }
 
-
-        // Events
-
         public event ResultFoundHandler ResultFound;
-
-
-        // Methods
 
         protected void onResultFound(DataView dv, bool finishedSearch)
         {
@@ -463,7 +456,6 @@ namespace ixvevo.sam.directory
             this.m_finishedSearch = true;
             this.onResultFound(dv, this.m_finishedSearch);
             results.Dispose();
-            search.Dispose();
             search.Dispose();
         }
     }
