@@ -713,29 +713,29 @@ namespace ixvevo.sam.adimport
 				
 				for(int index = 0; index<dv.Count; index++)
 				{
-					DataRowView lvi = m_dvFinalResult.AddNew();
+					DataRowView newRow = m_dvFinalResult.AddNew();
 					// If UPNName contains no "DC=", IndexOf returns -1 and Substring throws.
 					string sDistNameReduced = (dv[index]["UPNName"].ToString()).Substring((dv[index]["UPNName"].ToString()).IndexOf("DC=")).ToLower();
 					if(sDC ==sDistNameReduced )//case where the information in the user data store is from the right domain
 					{
-						lvi["Selected"] = true;
+						newRow["Selected"] = true;
 					}
 					else if (sDisplayName != dv[index]["DisplayName"].ToString()) //Other domains, just need to take one entry
 					{						
-						lvi["Selected"] =true;
+						newRow["Selected"] =true;
 						
 					}
 					else //DistNames are different, and multiple entries found with same display name. Don't select this entry.
 					{
-						lvi["Selected"] =false;
+						newRow["Selected"] =false;
 					}   
-					lvi["UPNName"]= dv[index]["UPNName"].ToString();
-					lvi["DisplayName"]= dv[index]["DisplayName"].ToString();
-					lvi["DomainUserName"]= dv[index]["DomainUserName"].ToString();
-					lvi["Email"]= dv[index]["Email"].ToString();        
-					lvi["TypeInt"] = m_ContainerType.ToString();
+					newRow["UPNName"]= dv[index]["UPNName"].ToString();
+					newRow["DisplayName"]= dv[index]["DisplayName"].ToString();
+					newRow["DomainUserName"]= dv[index]["DomainUserName"].ToString();
+					newRow["Email"]= dv[index]["Email"].ToString();        
+					newRow["TypeInt"] = m_ContainerType.ToString();
 
-					lvi.EndEdit();
+					newRow.EndEdit();
 					sDisplayName = dv[index]["DisplayName"].ToString();
 				}
 			}
