@@ -752,7 +752,6 @@ namespace ixvevo.sam.adimport
 			if(sUserName.IndexOf(splits[1]) == -1) // no domain
 			{
 				dName=null;			
-				sUserName = sUserName;
 			}
 			else
 			{
@@ -768,7 +767,6 @@ namespace ixvevo.sam.adimport
 			if (LoggedOn)
 			{
 				// A domain login is good, so use this context.
-				WindowsIdentity windowsIdentity = WindowsIdentity.GetCurrent();
 				// Wraps the logon token in a WindowsIdentity and impersonates it. From here until
 				// Undo, directory and SQL calls on this thread run as the logged-on account.
 				IntPtr handle =new IntPtr(token);
@@ -777,13 +775,6 @@ namespace ixvevo.sam.adimport
 				{
 					impersonatedUser = testLogon.Impersonate();					
 						
-				}
-				
-				WindowsIdentity curIdentity = WindowsIdentity.GetCurrent();
-			
-				if(curIdentity != null)
-				{	
-					string curIdentName = curIdentity.Name.ToString();				
 				}
 			}
 			return impersonatedUser;
@@ -819,10 +810,8 @@ namespace ixvevo.sam.adimport
 		private void btnSearch_Click(object sender, System.EventArgs e)
 		{
 			//Read ASPNET userName and Password for DS lookup
-			byte[] value = null;
-
 			DataProtector dp = new DataProtector();
-			value = dp.Decrypt(getRegistryCredential("userName"), null);
+			byte[] value = dp.Decrypt(getRegistryCredential("userName"), null);
 			UTF8Encoding encoding = new UTF8Encoding();
 
 			// The decrypted bytes are read as UTF-8, and any NUL characters are stripped from
@@ -830,12 +819,10 @@ namespace ixvevo.sam.adimport
 			string userName = encoding.GetString(value);
 			userName = userName.Replace("\0",""); // Get rid of NULL chars from the end.
 			value = dp.Decrypt(getRegistryCredential("password"), null);
-			encoding = new UTF8Encoding();
 			string password = encoding.GetString(value);
 			password = password.Replace("\0",""); // Get rid of NULL chars from the end.
 
-			WindowsImpersonationContext impersonatedUser = null;
-			impersonatedUser = ImpersonateLogin(userName, password);
+			WindowsImpersonationContext impersonatedUser = ImpersonateLogin(userName, password);
 			
 			MsGlobalCatalog cgc = (MsGlobalCatalog)ixvevo.sam.directory.DirectoryServices.GetDirectoryObject(ixvevo.sam.directory.IDirectoryType.eActiveDirectory);
 			m_dn = cgc.GetDomainByComputerCredentials();
@@ -912,7 +899,7 @@ namespace ixvevo.sam.adimport
 				}
 				catch( System.Runtime.InteropServices.COMException x )
 				{
-					lblError.Text = x.Message.ToString();
+					lblError.Text = x.Message;
 					lblError.Visible = true;
 					lblError.ForeColor = System.Drawing.Color.Red;
 					// After a directory COM error, any rows dv already holds are still added to
@@ -944,21 +931,17 @@ namespace ixvevo.sam.adimport
 		private void btnReImport_Click(object sender, System.EventArgs e)
 		{
 			//Read ASPNET userName and Password for DS lookup
-			byte[] value = null;
-
 			DataProtector dp = new DataProtector();
-			value = dp.Decrypt(getRegistryCredential("userName"), null);
+			byte[] value = dp.Decrypt(getRegistryCredential("userName"), null);
 			UTF8Encoding encoding = new UTF8Encoding();
 
 			string userName = encoding.GetString(value);
 			userName = userName.Replace("\0",""); // Get rid of NULL chars from the end.
 			value = dp.Decrypt(getRegistryCredential("password"), null);
-			encoding = new UTF8Encoding();
 			string password = encoding.GetString(value);
 			password = password.Replace("\0",""); // Get rid of NULL chars from the end.
 
-			WindowsImpersonationContext impersonatedUser = null;
-			impersonatedUser = ImpersonateLogin(userName, password);
+			WindowsImpersonationContext impersonatedUser = ImpersonateLogin(userName, password);
 
 			lblError.Visible = false;
 			lblError.Text = "";
